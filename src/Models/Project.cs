@@ -1,0 +1,8 @@
+namespace Cynero.Models
+{
+    public class Project
+    {
+        public int Id { get; set; }
+        public string Name { get; set; } = string.Empty;
+    }
+}

@@ -1,0 +1,8 @@
+using ReactiveUI;
+
+namespace Cynero.ViewModels
+{
+    public class ViewModelBase : ReactiveObject
+    {
+    }
+}
