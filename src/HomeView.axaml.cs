@@ -297,6 +297,7 @@ namespace Cynero.Views
         private async void StartTimer(TimeSpan totalRunningTime)
         {
             totalTime = totalRunningTime;
+            homeViewModel.TotalRunningTime = totalTime.ToString(@"hh\:mm\:ss");
             // Each pass adds one second to the base. For example, a server total of 3725 s shows
             // 01:02:05 and then 01:02:06 after one pass. "hh" is only the hours part of the day,
             // so 25 h displays as 01:00:00.
