@@ -56,31 +56,24 @@ namespace Cynero.Tests
             return condition();
         }
 
-        private static async Task<bool> UntilService(Func<int, bool> condition)
-        {
-            for (var i = 0; i < 50; i++)
-            {
-                var body = JObject.Parse(await stub.GetStringAsync("api/v1/app/user-activity/fetch-time"));
-                if (condition((int)body["data"]!["total_time"]!))
-                {
-                    return true;
-                }
-                await Task.Delay(100);
-            }
-            return false;
-        }
-
         private static async Task<int> TodaysSeconds()
         {
-            var seconds = 0;
-            await UntilService(s => { seconds = s; return true; });
-            return seconds;
+            var body = JObject.Parse(await stub.GetStringAsync("api/v1/app/user-activity/fetch-time"));
+            return (int)body["data"]!["total_time"]!;
+        }
+
+        private static async Task<bool> UntilService(Func<int, bool> condition)
+        {
+            for (var i = 0; i < 50 && !condition(await TodaysSeconds()); i++)
+            {
+                await Task.Delay(100);
+            }
+            return condition(await TodaysSeconds());
         }
 
         private static T[] Stored<T>(Func<DbCntxt, IQueryable<T>> rows)
         {
             using var db = new DbCntxt();
-            db.Database.EnsureCreated();
             return rows(db).ToArray();
         }
 
