@@ -27,6 +27,11 @@ namespace Cynero.Views
         /// value is never read by StartTimer.
         /// </summary>
         private bool timerRunning = true;
+        /// <summary>
+        /// Counts the clock loops started. Only the newest loop runs on, so switching tracking off
+        /// and on again, or on before the first fetch returns, never leaves two loops counting.
+        /// </summary>
+        private int timerLoop;
         private DbCntxt dbCntxt;
         private ApiClient apiClient;
         private HomeViewModel homeViewModel;
@@ -296,6 +301,7 @@ namespace Cynero.Views
 
         private async void StartTimer(TimeSpan totalRunningTime)
         {
+            var loop = ++timerLoop;
             totalTime = totalRunningTime;
             homeViewModel.TotalRunningTime = totalTime.ToString(@"hh\:mm\:ss");
             // Each pass adds one second to the base. For example, a server total of 3725 s shows
@@ -304,6 +310,10 @@ namespace Cynero.Views
             while (timerRunning)
             {
                 await Task.Delay(1000);
+                if (loop != timerLoop)
+                {
+                    return;
+                }
                 totalTime = totalTime.Add(TimeSpan.FromSeconds(1));
                 homeViewModel.TotalRunningTime = totalTime.ToString(@"hh\:mm\:ss");
             };

@@ -121,6 +121,14 @@ namespace Cynero.Tests
             Assert.True(await Until(() => vm.TotalRunningTime == total.ToString(@"hh\:mm\:ss")));
             vm.IsTimeTrackingEnabled = true;
             Assert.True(await Until(() => vm.TotalRunningTime == (total + TimeSpan.FromSeconds(2)).ToString(@"hh\:mm\:ss")));
+
+            // Off and at once on again: the clock counts at most one second a second.
+            vm.IsTimeTrackingEnabled = false;
+            vm.IsTimeTrackingEnabled = true;
+            await Task.Delay(1100);
+            var shown = TimeSpan.Parse(vm.TotalRunningTime);
+            await Task.Delay(3000);
+            Assert.True(TimeSpan.Parse(vm.TotalRunningTime) - shown <= TimeSpan.FromSeconds(3));
             vm.IsTimeTrackingEnabled = false;
         }
 
