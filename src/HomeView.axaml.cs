@@ -149,7 +149,7 @@ namespace Cynero.Views
                     homeViewModel.SelectedTask = homeViewModel.Tasks?.FirstOrDefault();
                 }
             }
-            catch (Exception exe) { }
+            catch (Exception) { }
         }
 
         private async Task LoadProjects()
@@ -184,7 +184,7 @@ namespace Cynero.Views
                 homeViewModel.Projects = filteredProjects;
                 homeViewModel.IsLoading = false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 homeViewModel.IsLoading = false;
                 homeViewModel.Projects = new ObservableCollection<Project>()
@@ -224,7 +224,7 @@ namespace Cynero.Views
                         }
                     }
                 }
-                catch (Exception ex) { }
+                catch (Exception) { }
             }
 
             // Add "Create New Task" option
@@ -239,7 +239,7 @@ namespace Cynero.Views
             if (isInitializing)
             {
                 return;
-            };
+            }
             // This must be set before StartTimer, or the loop condition is false and the loop
             // exits at once.
             timerRunning = true;
@@ -273,7 +273,7 @@ namespace Cynero.Views
                 }
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -291,7 +291,7 @@ namespace Cynero.Views
                     File.Delete(shortcutPath);
                 }
             }
-            catch (Exception exe) { }
+            catch (Exception) { }
         }
 
         private User GetLoginedUser()
@@ -316,7 +316,7 @@ namespace Cynero.Views
                 }
                 totalTime = totalTime.Add(TimeSpan.FromSeconds(1));
                 homeViewModel.TotalRunningTime = totalTime.ToString(@"hh\:mm\:ss");
-            };
+            }
         }
 
         private async Task<int> GetTotalSecondsWorkedToday()
