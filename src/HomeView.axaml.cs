@@ -68,9 +68,8 @@ namespace Cynero.Views
         private async void HomeView_AttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
         {
             var user = GetLoginedUser();
-            var name = user.Name;
             homeViewModel = (HomeViewModel)this.DataContext;
-            homeViewModel.Name = $"Hi " + name;
+            homeViewModel.Name = "Hi " + user.Name;
             // Through the binding, this raises ToggleSwitch_Checked. That handler returns early
             // because isInitializing is still true.
             homeViewModel.IsTimeTrackingEnabled = user.IsServiceRunning == 1;
@@ -324,7 +323,7 @@ namespace Cynero.Views
             homeViewModel.IsLoading = true;
             try
             {
-                var response = await apiClient.GetAsync($"api/v1/app/user-activity/fetch-time");
+                var response = await apiClient.GetAsync("api/v1/app/user-activity/fetch-time");
                 homeViewModel.IsLoading = false;
 
                 dynamic responseObj = JsonConvert.DeserializeObject(response);
@@ -345,9 +344,7 @@ namespace Cynero.Views
         private async Task GetInitTimeSpanTimerAsync()
         {
             var totalSecondsWorkedToday = await GetTotalSecondsWorkedToday();
-            TimeSpan timeSpan = TimeSpan.FromSeconds(totalSecondsWorkedToday);
-
-            StartTimer(timeSpan);
+            StartTimer(TimeSpan.FromSeconds(totalSecondsWorkedToday));
         }
 
         private void ProductivityTrends_Click(object sender, RoutedEventArgs e)
